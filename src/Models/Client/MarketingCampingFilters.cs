@@ -1,0 +1,12 @@
+using Newtonsoft.Json;
+
+namespace Plugin.App.Models.Client;
+
+public record MarketingCampingFilters : Filters
+{
+    /// <summary>
+    /// Filter by campaign Name.
+    /// </summary>
+    [JsonProperty("name")]
+    public string Name { get; set; }
+}
