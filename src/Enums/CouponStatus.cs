@@ -1,0 +1,12 @@
+namespace Plugin.App.Enums;
+
+/// <summary>
+/// Coupon status.
+/// </summary>
+public enum CouponStatus
+{
+    Active,
+    Using,
+    Used,
+    Deleted
+}
