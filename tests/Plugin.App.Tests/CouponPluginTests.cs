@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using Plugin.App.Enums;
 using Plugin.App.Helpers;
 using Plugin.App.Models;
@@ -28,14 +29,14 @@ public class CouponPluginTests
     }
 
     [Fact]
-    public void Scan_HandlesOnlyTheQrOfAKnownUnspentCoupon()
+    public async Task Scan_HandlesOnlyTheQrOfAKnownUnspentCoupon()
     {
         using var run = new PluginRun();
         var order = run.Order(2, "1001=2 1002=1");
         var coupon = run.Sync.GetCoupon(run.Sync.CreateCoupon(order, [PluginRun.Coffee]));
-        var used = run.Client.SendCoupon(CouponHelper.CreateCoupon(order, run.Sync.MarketingCampaigns, default)).Result;
-        run.Client.UseCoupon(used.Id, used.Campaigns.Select(x => new UpdateCouponRequest
-            { MarketingCampaignId = x.MarketingCampaignId, UsageCount = x.AvailableCount }).ToList()).Wait();
+        var used = await run.Client.SendCoupon(CouponHelper.CreateCoupon(order, run.Sync.MarketingCampaigns, default));
+        await run.Client.UseCoupon(used.Id, used.Campaigns.Select(x => new UpdateCouponRequest
+            { MarketingCampaignId = x.MarketingCampaignId, UsageCount = x.AvailableCount }).ToList());
 
         Assert.Equal("handled", run.Host.Execute($"scan 2 CPN::{coupon.Number}"));
         Assert.Contains(run.Sync.UsingCoupons, x => x.Id == coupon.Id);
@@ -46,7 +47,7 @@ public class CouponPluginTests
     }
 
     [Fact]
-    public void CloseOrder_SendsTheCouponAddedForIt()
+    public async Task CloseOrder_SendsTheCouponAddedForIt()
     {
         using var run = new PluginRun();
         var order = run.Order(3, "1002=2");
@@ -56,7 +57,7 @@ public class CouponPluginTests
         Assert.Equal("order 3 closed", run.Host.Execute("close 3"));
 
         PluginRun.WaitFor(() => run.Sync.NewCoupons.Count == 0);
-        var coupon = run.Client.GetCoupon(request.Number, default).Result;
+        var coupon = await run.Client.GetCoupon(request.Number, default);
         Assert.Equal(CouponStatus.Active, coupon.Status);
         Assert.Equal(4, coupon.Campaigns.Single().AvailableCount);
     }

@@ -1,8 +1,11 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Plugin.App.Enums;
+using Plugin.App.Helpers;
 using Plugin.App.Models;
 using Plugin.App.Models.Client;
 using Plugin.App.Models.Sync;
@@ -18,7 +21,7 @@ public class SyncServiceTests
     private static int Left(Coupon coupon) => coupon.Campaigns.Single().AvailableCount;
 
     [Fact]
-    public void CreateCoupon_IssuesOnTheApi_OrQueuesUntilItAnswers()
+    public async Task CreateCoupon_IssuesOnTheApi_OrQueuesUntilItAnswers()
     {
         using var run = new PluginRun();
         var order = run.Order(4, "1001=4 1002=1");
@@ -26,7 +29,7 @@ public class SyncServiceTests
         var number = run.Sync.CreateCoupon(order, [PluginRun.Coffee, PluginRun.Lunch]);
 
         Assert.StartsWith("MCPN-", number);
-        Assert.Equal([2, 2], run.Client.GetCoupon(number, default).Result.Campaigns.Select(x => x.AvailableCount));
+        Assert.Equal([2, 2], (await run.Client.GetCoupon(number, default)).Campaigns.Select(x => x.AvailableCount));
 
         run.StopApi();
         var queued = run.Sync.CreateCoupon(order, [PluginRun.Coffee]);
@@ -39,14 +42,14 @@ public class SyncServiceTests
     }
 
     [Fact]
-    public void UpdateCoupon_CountsDownOnTheApi_OrLocallyAndQueued()
+    public async Task UpdateCoupon_CountsDownOnTheApi_OrLocallyAndQueued()
     {
         using var run = new PluginRun();
         var coupon = run.Sync.GetCoupon(run.Sync.CreateCoupon(run.Order(5, "1002=2"), [PluginRun.Lunch]));
         Position[] Use(int count) => [new() { MarketingCampaignId = PluginRun.Lunch, SelectedCount = count }];
 
         run.Sync.UpdateCoupon(coupon.Id, "5", Use(1));
-        Assert.Equal(3, Left(run.Client.GetCoupon(coupon.Number, default).Result));
+        Assert.Equal(3, Left(await run.Client.GetCoupon(coupon.Number, default)));
 
         run.StopApi();
         run.Sync.UpdateCoupon(coupon.Id, "5", Use(3));
@@ -58,7 +61,7 @@ public class SyncServiceTests
     }
 
     [Fact]
-    public void RefundCoupon_GivesTheRedeemedCountBack()
+    public async Task RefundCoupon_GivesTheRedeemedCountBack()
     {
         using var run = new PluginRun();
         var order = run.Order(6, "1002=1 2002=2");
@@ -68,18 +71,18 @@ public class SyncServiceTests
 
         run.Sync.RefundCoupon(run.Sync.GetCoupon(coupon.Number), order);
 
-        var refunded = run.Client.GetCoupon(coupon.Number, default).Result;
+        var refunded = await run.Client.GetCoupon(coupon.Number, default);
         Assert.Equal((2, CouponStatus.Active), (Left(refunded), refunded.Status));
         Assert.Equal(CouponStatus.Active, run.Sync.GetCoupon(coupon.Number).Status);
     }
 
     [Fact]
-    public void GetCoupon_FromTheCacheThenTheApi_NullWhenUnknown()
+    public async Task GetCoupon_FromTheCacheThenTheApi_NullWhenUnknown()
     {
         using var run = new PluginRun();
         var order = run.Order(7, "1001=2");
         var cachedNumber = run.Sync.CreateCoupon(order, [PluginRun.Coffee]);
-        var onApi = run.Client.SendCoupon(Plugin.App.Helpers.CouponHelper.CreateCoupon(order, run.Sync.MarketingCampaigns, default)).Result;
+        var onApi = await run.Client.SendCoupon(CouponHelper.CreateCoupon(order, run.Sync.MarketingCampaigns, default));
 
         Assert.Equal(onApi.Id, run.Sync.GetCoupon(onApi.Number).Id);
         Assert.Null(run.Sync.GetCoupon("CPN-UNKNOWN"));
@@ -93,7 +96,7 @@ public class SyncServiceTests
     public void BusEvents_ChangeTheCachesAndTheDb()
     {
         using var run = new PluginRun();
-        var coupon = new Coupon { Id = System.Guid.NewGuid(), Number = "CPN-BUS", Status = CouponStatus.Active };
+        var coupon = new Coupon { Id = Guid.NewGuid(), Number = "CPN-BUS", Status = CouponStatus.Active };
 
         PluginRun.Publish("coupon", "{not json");
         PluginRun.Publish("coupon", JsonConvert.SerializeObject(new MessageEvent<Coupon> { Event = SyncEvent.Create, Data = coupon }));
@@ -108,13 +111,13 @@ public class SyncServiceTests
     }
 
     [Fact]
-    public void UseCoupon_MoreThanLeft_IsRefusedSoTheCallIsQueued()
+    public async Task UseCoupon_MoreThanLeft_IsRefusedWithConflict()
     {
         using var run = new PluginRun();
         var coupon = run.Sync.GetCoupon(run.Sync.CreateCoupon(run.Order(8, "1001=2"), [PluginRun.Coffee]));
 
-        var refusal = Assert.ThrowsAsync<HttpRequestException>(() => run.Client.UseCoupon(coupon.Id,
-            [new UpdateCouponRequest { MarketingCampaignId = PluginRun.Coffee, UsageCount = 2 }])).Result;
+        var refusal = await Assert.ThrowsAsync<HttpRequestException>(() => run.Client.UseCoupon(coupon.Id,
+            [new UpdateCouponRequest { MarketingCampaignId = PluginRun.Coffee, UsageCount = 2 }]));
 
         Assert.Equal(HttpStatusCode.Conflict, refusal.StatusCode);
     }
