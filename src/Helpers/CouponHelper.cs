@@ -62,10 +62,10 @@ public static class CouponHelper
     public static string Generate(string prefix = DefaultPrefix)
     {
         var id = _generator.CreateId();
-        return $"{prefix}-{ToBase32(id)}";
+        return $"{prefix}-{ToBase36(id)}";
     }
 
-    private static string ToBase32(long value)
+    private static string ToBase36(long value)
     {
         if (value == 0)
             return "0";

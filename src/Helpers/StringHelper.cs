@@ -4,7 +4,7 @@ namespace Plugin.App.Helpers;
 
 public static class StringHelper
 {
-    public static string FormatePath(string host, string path, string defaultScheme = "https")
+    public static string FormatPath(string host, string path, string defaultScheme = "https")
     {
         if (string.IsNullOrWhiteSpace(host))
             throw new ArgumentException("HostName cannot be null or empty", nameof(host));

@@ -48,7 +48,7 @@ public class ClientCouponService : IClientCouponService, IDisposable
         GetAll<Coupon, CouponFilters>("api/coupons/list", new CouponFilters(), cancellationToken);
 
     public Task<IReadOnlyList<MarketingCampaign>> GetMarketingCampaigns(CancellationToken cancellationToken) =>
-        GetAll<MarketingCampaign, MarketingCampingFilters>("api/marketing-campaigns/list", new MarketingCampingFilters { IsActive = true }, cancellationToken);
+        GetAll<MarketingCampaign, MarketingCampaignFilters>("api/marketing-campaigns/list", new MarketingCampaignFilters { IsActive = true }, cancellationToken);
 
     /// <summary>
     /// Asks for the pages from 1 until one comes back short.
@@ -69,7 +69,7 @@ public class ClientCouponService : IClientCouponService, IDisposable
     private async Task<T> Post<T>(string path, object body, CancellationToken cancellationToken = default)
     {
         using var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-        using var response = await _httpClient.PostAsync(StringHelper.FormatePath(_hostName, path), content, cancellationToken);
+        using var response = await _httpClient.PostAsync(StringHelper.FormatPath(_hostName, path), content, cancellationToken);
         response.EnsureSuccessStatusCode();
         return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync(cancellationToken));
     }

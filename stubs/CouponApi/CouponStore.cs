@@ -33,9 +33,9 @@ public class CouponStore(List<MarketingCampaign> campaigns)
                 && (filter.Number == null || string.Equals(x.Number, filter.Number, StringComparison.OrdinalIgnoreCase))));
     }
 
-    public IResult ListCampaigns(PaginationRequest<MarketingCampingFilters> request)
+    public IResult ListCampaigns(PaginationRequest<MarketingCampaignFilters> request)
     {
-        var filter = request.Filter ?? new MarketingCampingFilters();
+        var filter = request.Filter ?? new MarketingCampaignFilters();
         return Page(request, campaigns.Where(x => filter.IsActive == null || x.IsActive == filter.IsActive));
     }
 

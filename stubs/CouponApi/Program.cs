@@ -32,7 +32,7 @@ public static class Program
         app.MapPost("api/coupons/list", async (HttpRequest request) =>
             store.ListCoupons(await Read<PaginationRequest<CouponFilters>>(request)));
         app.MapPost("api/marketing-campaigns/list", async (HttpRequest request) =>
-            store.ListCampaigns(await Read<PaginationRequest<MarketingCampingFilters>>(request)));
+            store.ListCampaigns(await Read<PaginationRequest<MarketingCampaignFilters>>(request)));
         app.MapPost("api/coupons", async (HttpRequest request) =>
             store.Create(await Read<CreateCouponRequest>(request)));
         app.MapPost("api/coupons/{id:guid}/use", async (Guid id, HttpRequest request) =>

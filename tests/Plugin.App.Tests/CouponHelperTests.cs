@@ -70,11 +70,11 @@ public class CouponHelperTests
     }
 
     [Fact]
-    public void FormatePath_AddsSchemeAndSlash()
+    public void FormatPath_AddsSchemeAndSlash()
     {
-        Assert.Equal("https://coupons.local:5000/api/coupons", StringHelper.FormatePath("coupons.local:5000", "api/coupons"));
-        Assert.Equal("http://127.0.0.1/base/api", StringHelper.FormatePath("http://127.0.0.1/base", "api"));
-        Assert.Throws<ArgumentException>(() => StringHelper.FormatePath(" ", "api"));
+        Assert.Equal("https://coupons.local:5000/api/coupons", StringHelper.FormatPath("coupons.local:5000", "api/coupons"));
+        Assert.Equal("http://127.0.0.1/base/api", StringHelper.FormatPath("http://127.0.0.1/base", "api"));
+        Assert.Throws<ArgumentException>(() => StringHelper.FormatPath(" ", "api"));
     }
 
     [Fact]

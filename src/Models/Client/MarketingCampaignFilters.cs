@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 
 namespace Plugin.App.Models.Client;
 
-public record MarketingCampingFilters : Filters
+public record MarketingCampaignFilters : Filters
 {
     /// <summary>
     /// Filter by campaign Name.
