@@ -88,15 +88,15 @@ public static class CouponHelper
     /// </summary>  
     public static CreateCouponRequest CreateCoupon(
         IOrder order,
-        IReadOnlyList<MarketingCampaign> marketingCampaign,
+        IReadOnlyList<MarketingCampaign> marketingCampaigns,
         Guid terminalId)
     {
         return new CreateCouponRequest
         {
-            Number = marketingCampaign.Count > 1 ? Generate("MCPN") : Generate(),
+            Number = marketingCampaigns.Count > 1 ? Generate("MCPN") : Generate(),
             IssuedOrderNumber = order.Number.ToString(),
             IssuedTerminalId = terminalId,
-            Campaigns = marketingCampaign.Select(s =>new Campaign
+            Campaigns = marketingCampaigns.Select(s =>new Campaign
             {
               ActionId = s.Id,
               AvailableCount = CalculateTriggerExecutions(order, s.TriggerPosition) * s.AvailableUsageAmount
@@ -121,7 +121,7 @@ public static class CouponHelper
     /// <summary>
     /// Generates a chequebody from collection of <see cref="MarketingCampaign"/>.
     /// </summary>
-    public static XElement GetAfterCheque(IReadOnlyList<MarketingCampaign> marketingCampaigns, string couponNumber, DateTime? CouponCreateDate)
+    public static XElement GetAfterCheque(IReadOnlyList<MarketingCampaign> marketingCampaigns, string couponNumber, DateTime? couponCreateDate)
     {
         if (marketingCampaigns is null)
             throw new ArgumentNullException(nameof(marketingCampaigns));
@@ -130,8 +130,8 @@ public static class CouponHelper
 
         var container = new XElement("center");
 
-        var expiresAt = CouponCreateDate.HasValue
-            ? CouponCreateDate.Value.AddDays(1)
+        var expiresAt = couponCreateDate.HasValue
+            ? couponCreateDate.Value.AddDays(1)
             : DateTime.Now.AddDays(1);
 
         foreach (var campaign in marketingCampaigns)

@@ -26,7 +26,7 @@ public interface ISyncService
 
     Coupon GetCoupon(string couponNumber);
 
-    string CreateCoupon(IOrder order, Guid[] marketingCampaignId);
+    string CreateCoupon(IOrder order, Guid[] marketingCampaignIds);
 
     void UpdateCoupon(Guid couponId, string orderNumber, IReadOnlyList<Position> positions);
 

@@ -213,26 +213,26 @@ public class SyncService : ISyncService, IDisposable
 
     private void SendErrorEvent(long l)
     {
-        if (!_errorQueue.TryDequeue(out var queue))
+        if (!_errorQueue.TryDequeue(out var queueItem))
         {
             return;
         }
 
         try
         {
-            _db.Queue.Delete(queue.Id);
+            _db.Queue.Delete(queueItem.Id);
             Coupon coupon;
-            switch (queue.Type)
+            switch (queueItem.Type)
             {
                 case QueueType.Create:
-                    coupon = _couponService.SendCoupon(queue.GetPayload<CreateCouponRequest>()).GetAwaiter().GetResult();
+                    coupon = _couponService.SendCoupon(queueItem.GetPayload<CreateCouponRequest>()).GetAwaiter().GetResult();
                     break;
                 case QueueType.Update:
-                    coupon = _couponService.UseCoupon(queue.CouponId, queue.GetPayload<IReadOnlyList<UpdateCouponRequest>>()).GetAwaiter()
+                    coupon = _couponService.UseCoupon(queueItem.CouponId, queueItem.GetPayload<IReadOnlyList<UpdateCouponRequest>>()).GetAwaiter()
                         .GetResult();
                     break;
                 case QueueType.Refund:
-                    coupon = _couponService.RefundCoupon(queue.CouponId, queue.GetPayload<IReadOnlyList<RefundCouponRequest>>())
+                    coupon = _couponService.RefundCoupon(queueItem.CouponId, queueItem.GetPayload<IReadOnlyList<RefundCouponRequest>>())
                         .GetAwaiter()
                         .GetResult();
                     break;
@@ -249,28 +249,28 @@ public class SyncService : ISyncService, IDisposable
         }
         catch (Exception e)
         {
-            _logger.WithoutSentry().Error(e, "[{method}] Send error event {@event} failed", nameof(SendErrorEvent), queue);
-            switch (queue.Type)
+            _logger.WithoutSentry().Error(e, "[{method}] Send error event {@event} failed", nameof(SendErrorEvent), queueItem);
+            switch (queueItem.Type)
             {
                 case QueueType.Create:
                     _errorQueue.Enqueue(
-                        _db.Enqueue(queue.GetPayload<CreateCouponRequest>(), queue.CouponId, QueueType.Create)
+                        _db.Enqueue(queueItem.GetPayload<CreateCouponRequest>(), queueItem.CouponId, QueueType.Create)
                     );
                     break;
                 case QueueType.Update:
-                    var request = queue.GetPayload<IReadOnlyList<UpdateCouponRequest>>();
-                    var coupon = _couponsSourceCache.Lookup(queue.CouponId);
+                    var request = queueItem.GetPayload<IReadOnlyList<UpdateCouponRequest>>();
+                    var coupon = _couponsSourceCache.Lookup(queueItem.CouponId);
                     if (coupon.HasValue && coupon.Value.Status is CouponStatus.Using or CouponStatus.Used && DateTimeOffset.UtcNow - coupon.Value.CreateAt < TimeSpan.FromDays(1))
                     {
                         _errorQueue.Enqueue(
-                            _db.Enqueue(request, queue.CouponId, QueueType.Update)
+                            _db.Enqueue(request, queueItem.CouponId, QueueType.Update)
                         );
                     }
 
                     break;
                 case QueueType.Refund:
                     _errorQueue.Enqueue(
-                        _db.Enqueue(queue.GetPayload<IReadOnlyList<RefundCouponRequest>>(), queue.CouponId, QueueType.Refund)
+                        _db.Enqueue(queueItem.GetPayload<IReadOnlyList<RefundCouponRequest>>(), queueItem.CouponId, QueueType.Refund)
                     );
                     break;
                 default:
@@ -294,13 +294,13 @@ public class SyncService : ISyncService, IDisposable
 
     private async Task SendNewCouponAsync(IOrder order)
     {
-        var exit = NewCoupons.FirstOrDefault(x => x.OrderId == order.Id);
-        if (exit == null)
+        var couponCreate = NewCoupons.FirstOrDefault(x => x.OrderId == order.Id);
+        if (couponCreate == null)
         {
             return;
         }
 
-        var coupon = await _couponService.SendCoupon(exit.CouponRequest);
+        var coupon = await _couponService.SendCoupon(couponCreate.CouponRequest);
         _couponsSourceCache.AddOrUpdate(coupon);
         _newCouponsSourceCache.Remove(order.Id);
     }
@@ -321,10 +321,10 @@ public class SyncService : ISyncService, IDisposable
         }
     }
 
-    public string CreateCoupon(IOrder order, Guid[] marketingCampaignId)
+    public string CreateCoupon(IOrder order, Guid[] marketingCampaignIds)
     {
         Coupon coupon = null;
-        var campaigns = _marketingCampaignSourceCache.Items.Where(x => marketingCampaignId.Contains(x.Id)).ToImmutableList();
+        var campaigns = _marketingCampaignSourceCache.Items.Where(x => marketingCampaignIds.Contains(x.Id)).ToImmutableList();
         if (!campaigns.Any())
         {
             return null;
