@@ -1,9 +1,11 @@
 using System;
 using System.Reactive.Disposables;
+using Plugin.App.Interfaces;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Interfaces;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.Common;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.UI;
 using Serilog;
 using ILogger = Serilog.ILogger;
 
@@ -13,10 +15,10 @@ namespace Plugin.App.Handlers;
 public class BarcodeScanHandler : IEventsHandler
 {
     private readonly ILogger _logger;
-    private readonly Interfaces.IMarketingService _marketingService;
+    private readonly IMarketingService _marketingService;
     private readonly CompositeDisposable _disposables = new();
 
-    public BarcodeScanHandler(ILogger logger, Interfaces.IMarketingService marketingService,
+    public BarcodeScanHandler(ILogger logger, IMarketingService marketingService,
         INotificationService notificationService)
     {
         _logger = logger;
@@ -24,7 +26,7 @@ public class BarcodeScanHandler : IEventsHandler
         notificationService.OrderEditBarcodeScanned.Subscribe(ScanHandler).DisposeWith(_disposables);
     }
 
-    private bool ScanHandler((string barcode, global::Resto.Front.Api.Data.Orders.IOrder order, IOperationService operationService, global::Resto.Front.Api.UI.IViewManager viewManager) args)
+    private bool ScanHandler((string barcode, IOrder order, IOperationService operationService, IViewManager viewManager) args)
     {
         return _marketingService.ProcessScannerResult(args.barcode, args.order, args.operationService);
     }

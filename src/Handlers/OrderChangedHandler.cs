@@ -7,6 +7,7 @@ using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Interfaces;
 using ReactiveUI;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Serilog;
 using ILogger = Serilog.ILogger;
@@ -41,7 +42,7 @@ public class OrderChangedHandler : IEventsHandler
             .DisposeWith(_disposable);
     }
 
-    private void CloseOrderHandle(global::Resto.Front.Api.Data.Common.EntityChangedEventArgs<IOrder> entityChangedEventArgs)
+    private void CloseOrderHandle(EntityChangedEventArgs<IOrder> entityChangedEventArgs)
     {
         try
         {
