@@ -149,7 +149,7 @@ public static class CouponHelper
             new XAttribute("size","normal"),
             new XAttribute("correction","medium"),
             new XAttribute("align","center"),
-            "cpn::" + couponNumber));
+            DefaultPrefixForCheque + "::" + couponNumber));
         return container;
     }
 

@@ -44,7 +44,7 @@ public class MarketingCampaign
 
     /// <summary>
     /// Indicates whether the campaign is active. If active - identifiers of <see cref="SalePoints"/>
-    /// и <see cref="TerminalGroups"/> cannot be changed or removed.
+    /// and <see cref="TerminalGroups"/> cannot be changed or removed.
     /// </summary>
     [JsonProperty("is_active")]
     public bool IsActive { get; set; }
