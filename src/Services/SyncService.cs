@@ -24,7 +24,6 @@ using Plugin.Sdk.Services;
 using Polly;
 using Resto.Front.Api.Data.Orders;
 using Serilog;
-using IntExtension = Plugin.Sdk.Extensions.IntExtension;
 
 namespace Plugin.App.Services;
 
@@ -360,7 +359,7 @@ public class SyncService : ISyncService, IDisposable
 
         try
         {
-            _logger.Debug("[{method}] Send update coupon {@coupon}", nameof(CreateCoupon), request);
+            _logger.Debug("[{method}] Send update coupon {@coupon}", nameof(UpdateCoupon), request);
             var coupon = _couponService.UseCoupon(couponId, request).GetAwaiter().GetResult();
             _couponsSourceCache.AddOrUpdate(coupon);
         }
@@ -413,7 +412,7 @@ public class SyncService : ISyncService, IDisposable
 
         try
         {
-            _logger.Debug("[{method}] Send update coupon {@coupon}", nameof(CreateCoupon), request);
+            _logger.Debug("[{method}] Send update coupon {@coupon}", nameof(RefundCoupon), request);
             var newCoupon = _couponService.RefundCoupon(coupon.Id, request).GetAwaiter().GetResult();
             _couponsSourceCache.AddOrUpdate(newCoupon);
         }
@@ -461,9 +460,8 @@ public class SyncService : ISyncService, IDisposable
 
     private async Task UpdateCouponsFromService(CancellationToken cancellationToken = default)
     {
-        var ts = 30.Seconds();
         await Policy.Handle<Exception>().WaitAndRetryForeverAsync(
-            _ => ts, (ex, count, _) => { _logger.Warning(ex, "[{r}][{method}] start plugin failed - {ex}", count, nameof(Start), ex.Message); }
+            _ => 30.Seconds(), (ex, count, _) => { _logger.Warning(ex, "[{r}][{method}] start plugin failed - {ex}", count, nameof(Start), ex.Message); }
         ).ExecuteAsync(async () =>
         {
             var coupons = await _couponService.GetCoupons(cancellationToken);
