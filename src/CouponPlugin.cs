@@ -18,7 +18,7 @@ public class CouponPlugin : IFrontPlugin
     private readonly CompositeDisposable _disposables;
 
     /// <summary>
-    /// Coupons and campaigns, for the callers of the coupon jobs.
+    /// Coupons and campaigns, for whoever issues, redeems or refunds coupons.
     /// </summary>
     public ISyncService SyncService { get; }
 

@@ -11,7 +11,7 @@ using Xunit;
 namespace Plugin.App.Tests;
 
 /// <summary>
-/// Job 9: the cheque text, coupon numbers and requests, and the rules they rest on.
+/// The cheque text, coupon numbers and requests, and the rules they rest on.
 /// </summary>
 public class CouponHelperTests
 {

@@ -9,7 +9,7 @@ using Xunit;
 namespace Plugin.App.Tests;
 
 /// <summary>
-/// Jobs 1 to 3: the start, a scan and an order closed, through CouponPlugin as the host creates it.
+/// The start, a scan and an order closed, through CouponPlugin as the host creates it.
 /// </summary>
 public class CouponPluginTests
 {

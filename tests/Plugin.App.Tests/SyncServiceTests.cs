@@ -14,7 +14,7 @@ using Xunit;
 namespace Plugin.App.Tests;
 
 /// <summary>
-/// Jobs 4 to 8: the coupon jobs through CouponPlugin.SyncService, the coupon API stand-in and RabbitMQ.
+/// Issuing, redeeming, refunding, looking up and live updates of coupons through CouponPlugin.SyncService, the coupon API stand-in and RabbitMQ.
 /// </summary>
 public class SyncServiceTests
 {
